@@ -11,10 +11,10 @@ namespace PdfEffects
 {
 	static class PdfSettings
 	{
-		static internal readonly string OutputFolder = Path.Combine(@"c:\temp\", 
-			                                                        @"pdfout\");
-		static internal readonly string EffectedFolder = Path.Combine(@"c:\temp\", 
-			                                                        @"pdfeffected\");
+		static internal readonly string OutputFolder = Path.Combine(Path.GetTempPath(), 
+			                                                        @"pdfout");
+		static internal readonly string EffectedFolder = Path.Combine(Path.GetTempPath(), 
+			                                                        @"pdfeffected");
 	    static internal readonly Microsoft.FSharp.Core.FSharpOption<System.Drawing.Imaging.ImageCodecInfo> JpegEncoderInfo;
 		static internal readonly System.Drawing.Imaging.EncoderParameters EncoderParams;
 		static internal readonly BitEffectCS.FastBitmap EffectBitmap;

@@ -4,6 +4,7 @@ using System.Drawing;
 using System.Drawing.Drawing2D;
 using System.Drawing.Imaging;
 using System.IO;
+using System.Runtime.InteropServices;
 using BitEffectCS;
 using iTextSharp.text;
 using iTextSharp.text.pdf;
@@ -28,6 +29,22 @@ public static partial class PDFConvertLib
         get
         {
             return PdfSettings.EffectedFolder;
+        }
+    }
+
+    public static string tempFileFormat
+    {
+        get
+        {
+            return "Page_{0}_Image_{1}.jpeg";
+        }
+    }
+
+    public static void createDirectory(string path)
+    {
+        if (!Directory.Exists(path))
+        {
+            Directory.CreateDirectory(path);
         }
     }
 
@@ -123,6 +140,18 @@ public static partial class PDFConvertLib
         return bitmap;
     }
 
+    /// <summary>Loads the page's image, clips, shrinks and gamma-corrects it, and saves it as JPEG in effectedPath.</summary>
+    public static void effectImage(msgCallback msgcb, string effectedPath, Size pageSize, clipper clip, int pageNumber)
+    {
+        string fileName = string.Format(PDFConvertLib.tempFileFormat, pageNumber, 1);
+        using (System.Drawing.Image image = System.Drawing.Image.FromFile(Path.Combine(PDFConvertLib.outputTempPath, fileName)))
+        using (Bitmap bitmap = PDFConvertLib.shrinkAndClipImage(pageSize, clip, image))
+        {
+            bitmap.Save(Path.Combine(effectedPath, fileName), PDFConvertLib.jpegEncoder.Value, PDFConvertLib.parms);
+        }
+        msgcb(fileName);
+    }
+
     /// <summary>Runs theMethod for n, n + cntThread, ... up to max when the workflow is started.</summary>
     public static FSharpAsync<Unit> ThreadRoundRobbin(FSharpFunc<int, Unit> theMethod, int max, int cntThread, int n)
     {
@@ -135,16 +164,90 @@ public static partial class PDFConvertLib
         return ExtraTopLevelOperators.DefaultAsyncBuilder.Delay<Unit>(new EffectAndCreatePdfWorkflow(outputPath, pageSize, msgcb, endcb, clip, gammaPara, numPages));
     }
 
+    /// <summary>Starts EffectAndCreatePdfOperation in the background.</summary>
+    public static void effectImages(string outputPath, Size size, msgCallback msgcb, endCallback endcb, clipper clip, double gamma, int numPages)
+    {
+        FSharpAsync.Start(PDFConvertLib.EffectAndCreatePdfOperation(outputPath, size, msgcb, endcb, clip, gamma, numPages), null);
+    }
+
+    /// <summary>The bytes of an image XObject, as an encoded image file (JPEG as it is, Flate-encoded pixels as PNG); None for other XObjects.</summary>
+    public static FSharpOption<byte[]> getImage(PdfReader doc, PdfObject obj)
+    {
+        PdfDictionary dict = (PdfDictionary)PdfReader.GetPdfObject(obj);
+        if (!PdfName.Image.Equals(PdfReader.GetPdfObject(dict.Get(PdfName.Subtype))))
+        {
+            return null;
+        }
+        byte[] bytes = PdfReader.GetStreamBytesRaw((PrStream)dict);
+        PdfObject filter = PdfReader.GetPdfObject(dict.Get(PdfName.Filter));
+        if (PdfName.Flatedecode.Equals(filter) || (filter is PdfArray && ((PdfArray)filter).Contains(PdfName.Flatedecode)))
+        {
+            byte[] pixels = PdfReader.FlateDecode(bytes);
+            int width = ((PdfNumber)PdfReader.GetPdfObject(dict.Get(PdfName.Width))).IntValue;
+            int height = ((PdfNumber)PdfReader.GetPdfObject(dict.Get(PdfName.Height))).IntValue;
+            int components = PdfName.Devicegray.Equals(PdfReader.GetPdfObject(dict.Get(PdfName.Colorspace))) ? 1 : 3;
+            int bitsPerPixel = ((PdfNumber)PdfReader.GetPdfObject(dict.Get(PdfName.Bitspercomponent))).IntValue * components;
+            int rowBytes = (width * bitsPerPixel + 7) / 8;
+            using (Bitmap bitmap = new Bitmap(width, height, PDFConvertLib.getPixelFormat(bitsPerPixel)))
+            using (MemoryStream stream = new MemoryStream())
+            {
+                if ((bitmap.PixelFormat & PixelFormat.Indexed) != 0)
+                {
+                    ColorPalette palette = bitmap.Palette;
+                    for (int i = 0; i < palette.Entries.Length; i++)
+                    {
+                        int grey = i * 255 / (palette.Entries.Length - 1);
+                        palette.Entries[i] = System.Drawing.Color.FromArgb(grey, grey, grey);
+                    }
+                    bitmap.Palette = palette;
+                }
+                BitmapData data = bitmap.LockBits(new System.Drawing.Rectangle(0, 0, width, height), ImageLockMode.WriteOnly, bitmap.PixelFormat);
+                byte[] row = new byte[rowBytes];
+                for (int y = 0; y < height; y++)
+                {
+                    Array.Copy(pixels, y * rowBytes, row, 0, rowBytes);
+                    if (bitsPerPixel == 24)
+                    {
+                        for (int x = 0; x < rowBytes; x += 3)
+                        {
+                            byte red = row[x];
+                            row[x] = row[x + 2];
+                            row[x + 2] = red;
+                        }
+                    }
+                    Marshal.Copy(row, 0, data.Scan0 + y * data.Stride, rowBytes);
+                }
+                bitmap.UnlockBits(data);
+                bitmap.Save(stream, ImageFormat.Png);
+                bytes = stream.ToArray();
+            }
+        }
+        return FSharpOption<byte[]>.Some(bytes);
+    }
+
     /// <summary>Enumerates the images of the indirect objects in an XObject dictionary.</summary>
     public static IEnumerable<FSharpOption<byte[]>> getPdfObjects(PdfDictionary xobj, PdfReader doc)
     {
         return new XObjectImageSequence(xobj, doc, null, null, null, 0, null);
     }
 
+    /// <summary>Saves the image as JPEG under the page's file name in outputPath; None saves nothing.</summary>
+    public static void saveImage<T>(string outputPath, T page, FSharpOption<byte[]> img)
+    {
+        if (img != null)
+        {
+            using (MemoryStream stream = new MemoryStream(img.Value))
+            using (System.Drawing.Image image = System.Drawing.Image.FromStream(stream))
+            {
+                image.Save(Path.Combine(outputPath, string.Format(PDFConvertLib.tempFileFormat, page, 1)), PDFConvertLib.jpegEncoder.Value, PDFConvertLib.parms);
+            }
+        }
+    }
+
     public static void getImages<T>(string outputPath, PdfDictionary dict, PdfReader doc, T page)
     {
-        PdfDictionary resources = (PdfDictionary)PdfReader.GetPdfObject(dict.Get(PdfName.RESOURCES));
-        PdfDictionary xObject = (PdfDictionary)PdfReader.GetPdfObject(resources.Get(PdfName.XOBJECT));
+        PdfDictionary resources = (PdfDictionary)PdfReader.GetPdfObject(dict.Get(PdfName.Resources));
+        PdfDictionary xObject = (PdfDictionary)PdfReader.GetPdfObject(resources.Get(PdfName.Xobject));
         foreach (FSharpOption<byte[]> img in PDFConvertLib.getPdfObjects(xObject, doc))
         {
             PDFConvertLib.saveImage<T>(outputPath, page, img);
@@ -164,6 +267,12 @@ public static partial class PDFConvertLib
     public static FSharpAsync<Unit> ExtractOperation(msgCallback msgcb, endCallback endcb, string sourcePdf, string outputPath)
     {
         return ExtraTopLevelOperators.DefaultAsyncBuilder.Delay<Unit>(new ExtractOperationWorkflow(msgcb, endcb, sourcePdf, outputPath));
+    }
+
+    /// <summary>Starts ExtractOperation in the background.</summary>
+    public static void ExtractImagesFromPDF(msgCallback msgcb, endCallback endcb, string sourcePdf, string outputPath)
+    {
+        FSharpAsync.Start(PDFConvertLib.ExtractOperation(msgcb, endcb, sourcePdf, outputPath), null);
     }
 
     [Serializable]

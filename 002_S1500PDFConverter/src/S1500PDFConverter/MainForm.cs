@@ -71,7 +71,7 @@ namespace S1500PDFConverter
             }
 
             String fileName = System.IO.Path.GetFileName(filePath.Text);
-            String sourcePath = System.IO.Path.Combine("c:\\temp\\", fileName);
+            String sourcePath = System.IO.Path.Combine(System.IO.Path.GetTempPath(), fileName);
 
             currentPage = 0;
 
@@ -135,7 +135,7 @@ namespace S1500PDFConverter
         private void updateImages()
         {
             String filePath;
-            if ( numOfPages > currentPage)
+            if ( numOfPages >= currentPage)
             {
                 if (leftBmp != null)
                 {
@@ -145,7 +145,7 @@ namespace S1500PDFConverter
                             PDFConvertLib.outputTempPath, String.Format(PDFConvertLib.tempFileFormat, currentPage, 1));
                 leftBmp = Bitmap.FromFile(filePath);
             }
-            if ( numOfPages > currentPage + 1 )
+            if ( numOfPages >= currentPage + 1 )
             {
                 if (rightBmp != null)
                 {
@@ -182,14 +182,14 @@ namespace S1500PDFConverter
         private void MainForm_Paint(object sender, PaintEventArgs e)
         {
             // 左側
-            if ( numOfPages > currentPage && leftBmp != null )
+            if ( numOfPages >= currentPage && leftBmp != null )
             {
                 e.Graphics.DrawImage(
                     leftBmp, new Rectangle(leftPane.Left, leftPane.Top, leftPane.Width, leftPane.Height),
                     new Rectangle(0, 0, leftBmp.Width, leftBmp.Height), GraphicsUnit.Pixel);
             }
             // 右側
-            if ( numOfPages > currentPage + 1 && rightBmp != null)
+            if ( numOfPages >= currentPage + 1 && rightBmp != null)
             {
                 e.Graphics.DrawImage(
                     rightBmp, new Rectangle(rightPane.Left, rightPane.Top, rightPane.Width, rightPane.Height),
