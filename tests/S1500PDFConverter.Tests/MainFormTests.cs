@@ -69,7 +69,7 @@ public class MainFormTests : IDisposable
     [Fact]
     public void TakingAPdfApartSavesEveryPageAndShowsTheFirstTwo()
     {
-        Extract(MakePdf("three.pdf", JpegPage(Color.Red), JpegPage(Color.Lime), JpegPage(Color.Yellow)));
+        ExtractThreePages();
 
         Assert.Equal("1 / 3", Find("Page").Text);
         foreach (int page in new[] { 1, 2, 3 })
@@ -79,36 +79,24 @@ public class MainFormTests : IDisposable
                 Assert.Equal(new Size(200, 300), saved.Size);
             }
         }
-        using (Bitmap shown = Paint())
-        {
-            AssertColor(Color.Red, PaneCorner(shown, "leftPane"));
-            AssertColor(Color.Lime, PaneCorner(shown, "rightPane"));
-        }
+        AssertShown(Color.Red, Color.Lime);
     }
 
     [Fact]
     public void PagingShowsTheLastPageAndComesBack()
     {
-        Extract(MakePdf("three.pdf", JpegPage(Color.Red), JpegPage(Color.Lime), JpegPage(Color.Yellow)));
+        ExtractThreePages();
 
         ((Button)Find("next")).PerformClick();
-        using (Bitmap shown = Paint())
-        {
-            AssertColor(Color.Yellow, PaneCorner(shown, "leftPane"));
-            Assert.Equal(0, PaneCorner(shown, "rightPane").A);
-        }
+        AssertShown(Color.Yellow, Color.FromArgb(0, 0, 0, 0));
         ((Button)Find("previous")).PerformClick();
-        using (Bitmap shown = Paint())
-        {
-            AssertColor(Color.Red, PaneCorner(shown, "leftPane"));
-            AssertColor(Color.Lime, PaneCorner(shown, "rightPane"));
-        }
+        AssertShown(Color.Red, Color.Lime);
     }
 
     [Fact]
     public void ClicksInTheLeftPageMarkTheCropOnBothPages()
     {
-        Extract(MakePdf("three.pdf", JpegPage(Color.Red), JpegPage(Color.Lime), JpegPage(Color.Yellow)));
+        ExtractThreePages();
         Control left = Find("leftPane");
         Control right = Find("rightPane");
 
@@ -275,6 +263,11 @@ public class MainFormTests : IDisposable
         return made;
     }
 
+    private void ExtractThreePages()
+    {
+        Extract(MakePdf("three.pdf", JpegPage(Color.Red), JpegPage(Color.Lime), JpegPage(Color.Yellow)));
+    }
+
     private void Extract(string pdf)
     {
         Find("filePath").Text = pdf;
@@ -303,11 +296,19 @@ public class MainFormTests : IDisposable
         return shown;
     }
 
-    /// <summary>A point a tenth into the pane, where the pages have their own colour.</summary>
-    private Color PaneCorner(Bitmap shown, string pane)
+    /// <summary>Checks the colour painted a tenth into each pane, where each page has its own; nothing painted is transparent.</summary>
+    private void AssertShown(Color left, Color right)
     {
-        Control control = Find(pane);
-        return shown.GetPixel(control.Left + control.Width / 10, control.Top + control.Height / 10);
+        using (Bitmap shown = Paint())
+        {
+            AssertColor(left, PaneCorner(shown, Find("leftPane")));
+            AssertColor(right, PaneCorner(shown, Find("rightPane")));
+        }
+    }
+
+    private static Color PaneCorner(Bitmap shown, Control pane)
+    {
+        return shown.GetPixel(pane.Left + pane.Width / 10, pane.Top + pane.Height / 10);
     }
 
     private Control Find(string name)
@@ -322,7 +323,7 @@ public class MainFormTests : IDisposable
 
     private static void AssertColor(Color expected, Color actual)
     {
-        Assert.True(Math.Abs(expected.R - actual.R) < 24 && Math.Abs(expected.G - actual.G) < 24 && Math.Abs(expected.B - actual.B) < 24,
+        Assert.True(Math.Abs(expected.A - actual.A) < 24 && Math.Abs(expected.R - actual.R) < 24 && Math.Abs(expected.G - actual.G) < 24 && Math.Abs(expected.B - actual.B) < 24,
                     expected + " expected, " + actual + " found");
     }
 
