@@ -8,6 +8,7 @@ using System.Runtime.InteropServices;
 using BitEffectCS;
 using iTextSharp.text;
 using iTextSharp.text.pdf;
+using iTextSharp.text.pdf.codec;
 using Microsoft.FSharp.Collections;
 using Microsoft.FSharp.Control;
 using Microsoft.FSharp.Core;
@@ -170,7 +171,7 @@ public static partial class PDFConvertLib
         FSharpAsync.Start(PDFConvertLib.EffectAndCreatePdfOperation(outputPath, size, msgcb, endcb, clip, gamma, numPages), null);
     }
 
-    /// <summary>The bytes of an image XObject, as an encoded image file (JPEG as it is, Flate-encoded pixels as PNG); None for other XObjects.</summary>
+    /// <summary>The bytes of an image XObject, as an encoded image file (JPEG as it is, other pixels, fax-encoded or under the filters PdfReader decodes, as PNG); None for other XObjects.</summary>
     public static FSharpOption<byte[]> getImage(PdfReader doc, PdfObject obj)
     {
         PdfDictionary dict = (PdfDictionary)PdfReader.GetPdfObject(obj);
@@ -180,14 +181,53 @@ public static partial class PDFConvertLib
         }
         byte[] bytes = PdfReader.GetStreamBytesRaw((PrStream)dict);
         PdfObject filter = PdfReader.GetPdfObject(dict.Get(PdfName.Filter));
-        if (PdfName.Flatedecode.Equals(filter) || (filter is PdfArray && ((PdfArray)filter).Contains(PdfName.Flatedecode)))
+        PdfObject decodeParms = PdfReader.GetPdfObject(dict.Get(PdfName.Decodeparms));
+        // Of a filter array, the last filter gives the image's encoding, and the last DecodeParms its parameters.
+        if (filter is PdfArray)
         {
-            byte[] pixels = PdfReader.FlateDecode(bytes);
+            filter = PdfReader.GetPdfObject(((PdfArray)filter)[((PdfArray)filter).Size - 1]);
+        }
+        if (decodeParms is PdfArray)
+        {
+            decodeParms = PdfReader.GetPdfObject(((PdfArray)decodeParms)[((PdfArray)decodeParms).Size - 1]);
+        }
+        if (!PdfName.Dctdecode.Equals(filter))
+        {
             int width = ((PdfNumber)PdfReader.GetPdfObject(dict.Get(PdfName.Width))).IntValue;
             int height = ((PdfNumber)PdfReader.GetPdfObject(dict.Get(PdfName.Height))).IntValue;
             int components = PdfName.Devicegray.Equals(PdfReader.GetPdfObject(dict.Get(PdfName.Colorspace))) ? 1 : 3;
             int bitsPerPixel = ((PdfNumber)PdfReader.GetPdfObject(dict.Get(PdfName.Bitspercomponent))).IntValue * components;
             int rowBytes = (width * bitsPerPixel + 7) / 8;
+            byte[] pixels;
+            if (PdfName.Ccittfaxdecode.Equals(filter))
+            {
+                PdfDictionary faxParms = decodeParms as PdfDictionary ?? new PdfDictionary();
+                int k = faxParms.GetAsNumber(PdfName.K) == null ? 0 : faxParms.GetAsNumber(PdfName.K).IntValue;
+                pixels = new byte[rowBytes * height];
+                TiffFaxDecoder fax = new TiffFaxDecoder(1, width, height);
+                if (k < 0)
+                {
+                    fax.DecodeT6(pixels, bytes, 0, height, 0);
+                }
+                else
+                {
+                    // T4 options: 1 for 2-D coding, 4 for rows padded to whole bytes.
+                    bool byteAlign = faxParms.GetAsBoolean(PdfName.Encodedbytealign) != null && faxParms.GetAsBoolean(PdfName.Encodedbytealign).BooleanValue;
+                    fax.Decode2D(pixels, bytes, 0, height, (k > 0 ? 1 : 0) | (byteAlign ? 4 : 0));
+                }
+                // The decoder sets black pixels to 1; unless BlackIs1, black is 0 as in DeviceGray.
+                if (faxParms.GetAsBoolean(PdfName.Blackis1) == null || !faxParms.GetAsBoolean(PdfName.Blackis1).BooleanValue)
+                {
+                    for (int i = 0; i < pixels.Length; i++)
+                    {
+                        pixels[i] = (byte)~pixels[i];
+                    }
+                }
+            }
+            else
+            {
+                pixels = PdfReader.GetStreamBytes((PrStream)dict);
+            }
             using (Bitmap bitmap = new Bitmap(width, height, PDFConvertLib.getPixelFormat(bitsPerPixel)))
             using (MemoryStream stream = new MemoryStream())
             {

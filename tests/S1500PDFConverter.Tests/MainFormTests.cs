@@ -158,10 +158,19 @@ public class MainFormTests : IDisposable
     {
         string source = MakePdf("aspect.pdf", JpegPage(Color.Red));
         Extract(source);
-        MarkCrop();
         Control pane = Find("leftPane");
-        double crop = (double)(pane.Width * 3 / 5) / (pane.Height * 3 / 5);
 
+        // With no crop marked, the whole page is taken.
+        Find("TargetScreenWidth").Text = "120";
+        Find("TargetScreenHeight").Text = "400";
+        MakePdf(source);
+        using (Image effected = Image.FromFile(Path.Combine(PDFConvertLib.effectedTempPath, "Page_1_Image_1.jpeg")))
+        {
+            Assert.Equal(new Size(120, 120 * pane.Height / pane.Width), effected.Size);
+        }
+
+        MarkCrop();
+        double crop = (double)(pane.Width * 3 / 5) / (pane.Height * 3 / 5);
         foreach (Size target in new[] { new Size(120, 400), new Size(400, 90) })
         {
             Find("TargetScreenWidth").Text = target.Width.ToString();
@@ -177,11 +186,12 @@ public class MainFormTests : IDisposable
     }
 
     [Fact]
-    public void FlateEncodedGreyAndRgbPagesAreSavedWithTheirPixels()
+    public void UnfilteredFlateAndFaxPagesAreSavedWithTheirPixels()
     {
         // 30 pixels wide: the rows are not a multiple of 4 bytes, so a Bitmap row is padded and its stride differs.
         byte[] grey = new byte[30 * 40];
         byte[] rgb = new byte[30 * 40 * 3];
+        byte[] blackLeft = new byte[4 * 40];
         for (int i = 0; i < 30 * 40; i++)
         {
             bool leftHalf = i % 30 < 15;
@@ -189,19 +199,30 @@ public class MainFormTests : IDisposable
             rgb[i * 3] = (byte)(leftHalf ? 220 : 30);
             rgb[i * 3 + 1] = 90;
             rgb[i * 3 + 2] = (byte)(leftHalf ? 30 : 220);
+            blackLeft[i / 30 * 4 + i % 30 / 8] |= (byte)(leftHalf ? 0x80 >> i % 30 % 8 : 0);
         }
-        string plain = MakePdf("flate-plain.pdf", iTextSharp.text.Image.GetInstance(30, 40, 1, 8, grey), iTextSharp.text.Image.GetInstance(30, 40, 3, 8, rgb));
-        // As ImageMagick writes them: the filter in an array, the colour space as an indirect object.
-        string pdf = Path.Combine(folder, "flate.pdf");
+        byte[] fax = iTextSharp.text.pdf.codec.Ccittg4Encoder.Compress(blackLeft, 30, 40);
+        string plain = MakePdf("pixels-plain.pdf", iTextSharp.text.Image.GetInstance(30, 40, 1, 8, grey), iTextSharp.text.Image.GetInstance(30, 40, 3, 8, rgb),
+                               iTextSharp.text.Image.GetInstance(30, 40, false, iTextSharp.text.Element.CCITTG4, 0, fax));
+        // Page 1 unfiltered; the others as ImageMagick writes them: filter and parameters in arrays, the colour space as an indirect object.
+        string pdf = Path.Combine(folder, "pixels.pdf");
         PdfReader reader = new PdfReader(plain);
         using (FileStream output = new FileStream(pdf, FileMode.Create))
         {
             PdfStamper stamper = new PdfStamper(reader, output);
-            foreach (int page in new[] { 1, 2 })
+            foreach (int page in new[] { 1, 2, 3 })
             {
                 PdfDictionary resources = reader.GetPageN(page).GetAsDict(PdfName.Resources).GetAsDict(PdfName.Xobject);
-                PdfDictionary image = (PdfDictionary)PdfReader.GetPdfObject(resources.Get(resources.Keys.First()));
-                image.Put(PdfName.Filter, new PdfArray(PdfName.Flatedecode));
+                PrStream image = (PrStream)PdfReader.GetPdfObject(resources.Get(resources.Keys.First()));
+                if (page == 1)
+                {
+                    image.SetData(PdfReader.GetStreamBytes(image), false);
+                }
+                else
+                {
+                    image.Put(PdfName.Filter, new PdfArray(image.Get(PdfName.Filter)));
+                    image.Put(PdfName.Decodeparms, new PdfArray(image.Get(PdfName.Decodeparms) ?? PdfNull.Pdfnull));
+                }
                 image.Put(PdfName.Colorspace, stamper.Writer.AddToBody(image.Get(PdfName.Colorspace)).IndirectReference);
             }
             stamper.Close();
@@ -211,6 +232,7 @@ public class MainFormTests : IDisposable
 
         using (Bitmap page1 = new Bitmap(Path.Combine(PDFConvertLib.outputTempPath, "Page_1_Image_1.jpeg")))
         using (Bitmap page2 = new Bitmap(Path.Combine(PDFConvertLib.outputTempPath, "Page_2_Image_1.jpeg")))
+        using (Bitmap page3 = new Bitmap(Path.Combine(PDFConvertLib.outputTempPath, "Page_3_Image_1.jpeg")))
         {
             foreach (int y in new[] { 2, 37 })
             {
@@ -218,6 +240,8 @@ public class MainFormTests : IDisposable
                 AssertColor(Color.FromArgb(200, 200, 200), page1.GetPixel(26, y));
                 AssertColor(Color.FromArgb(220, 90, 30), page2.GetPixel(3, y));
                 AssertColor(Color.FromArgb(30, 90, 220), page2.GetPixel(26, y));
+                AssertColor(Color.Black, page3.GetPixel(3, y));
+                AssertColor(Color.White, page3.GetPixel(26, y));
             }
         }
     }

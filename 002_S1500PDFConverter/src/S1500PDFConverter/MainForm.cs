@@ -51,6 +51,12 @@ namespace S1500PDFConverter
             int toHeight = int.Parse( TargetScreenHeight.Text );
             Size size;
 
+            // 切り取り矩形未指定ならページ全体
+            if( leftRect.Width == 0 || leftRect.Height == 0 )
+            {
+                leftRect = new Rectangle(leftPane.Left, leftPane.Top, leftPane.Width, leftPane.Height);
+            }
+
             // アスペクト比保持
             if( KeepAspectRatio.Checked )
             {
