@@ -181,15 +181,10 @@ public static partial class PDFConvertLib
         }
         byte[] bytes = PdfReader.GetStreamBytesRaw((PrStream)dict);
         PdfObject filter = PdfReader.GetPdfObject(dict.Get(PdfName.Filter));
-        PdfObject decodeParms = PdfReader.GetPdfObject(dict.Get(PdfName.Decodeparms));
-        // Of a filter array, the last filter gives the image's encoding, and the last DecodeParms its parameters.
+        // Of a filter array, the last filter gives the image's encoding.
         if (filter is PdfArray)
         {
             filter = PdfReader.GetPdfObject(((PdfArray)filter)[((PdfArray)filter).Size - 1]);
-        }
-        if (decodeParms is PdfArray)
-        {
-            decodeParms = PdfReader.GetPdfObject(((PdfArray)decodeParms)[((PdfArray)decodeParms).Size - 1]);
         }
         if (!PdfName.Dctdecode.Equals(filter))
         {
@@ -201,22 +196,29 @@ public static partial class PDFConvertLib
             byte[] pixels;
             if (PdfName.Ccittfaxdecode.Equals(filter))
             {
+                // Its parameters: the last of a DecodeParms array.
+                PdfObject decodeParms = PdfReader.GetPdfObject(dict.Get(PdfName.Decodeparms));
+                if (decodeParms is PdfArray)
+                {
+                    decodeParms = PdfReader.GetPdfObject(((PdfArray)decodeParms)[((PdfArray)decodeParms).Size - 1]);
+                }
                 PdfDictionary faxParms = decodeParms as PdfDictionary ?? new PdfDictionary();
-                int k = faxParms.GetAsNumber(PdfName.K) == null ? 0 : faxParms.GetAsNumber(PdfName.K).IntValue;
+                PdfNumber k = faxParms.GetAsNumber(PdfName.K);
+                PdfBoolean byteAlign = faxParms.GetAsBoolean(PdfName.Encodedbytealign);
+                PdfBoolean blackIs1 = faxParms.GetAsBoolean(PdfName.Blackis1);
                 pixels = new byte[rowBytes * height];
                 TiffFaxDecoder fax = new TiffFaxDecoder(1, width, height);
-                if (k < 0)
+                if (k != null && k.IntValue < 0)
                 {
                     fax.DecodeT6(pixels, bytes, 0, height, 0);
                 }
                 else
                 {
                     // T4 options: 1 for 2-D coding, 4 for rows padded to whole bytes.
-                    bool byteAlign = faxParms.GetAsBoolean(PdfName.Encodedbytealign) != null && faxParms.GetAsBoolean(PdfName.Encodedbytealign).BooleanValue;
-                    fax.Decode2D(pixels, bytes, 0, height, (k > 0 ? 1 : 0) | (byteAlign ? 4 : 0));
+                    fax.Decode2D(pixels, bytes, 0, height, (k != null && k.IntValue > 0 ? 1 : 0) | (byteAlign != null && byteAlign.BooleanValue ? 4 : 0));
                 }
                 // The decoder sets black pixels to 1; unless BlackIs1, black is 0 as in DeviceGray.
-                if (faxParms.GetAsBoolean(PdfName.Blackis1) == null || !faxParms.GetAsBoolean(PdfName.Blackis1).BooleanValue)
+                if (blackIs1 == null || !blackIs1.BooleanValue)
                 {
                     for (int i = 0; i < pixels.Length; i++)
                     {
