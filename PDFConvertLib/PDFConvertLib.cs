@@ -51,12 +51,12 @@ public static partial class PDFConvertLib
 
     public static void addOnePage<T>(Document document, float aspectRatio, T pageNum)
     {
-        string path = Path.Combine(PDFConvertLib.effectedTempPath, string.Format("Page_{0}_Image_{1}.jpeg", pageNum, 1));
+        string path = Path.Combine(PDFConvertLib.effectedTempPath, string.Format(PDFConvertLib.tempFileFormat, pageNum, 1));
         iTextSharp.text.Image instance = iTextSharp.text.Image.GetInstance(path);
         instance.SetAbsolutePosition(0f, 0f);
         instance.ScaleToFit(PageSize.A4.Width, PageSize.A4.Width * aspectRatio);
-        bool value = document.Add(instance);
-        value = document.NewPage();
+        document.Add(instance);
+        document.NewPage();
     }
 
     public static void CreatePdf(string outputPath, float aspectRatio, int numOfPage)
@@ -73,8 +73,7 @@ public static partial class PDFConvertLib
 
     public static FSharpOption<ImageCodecInfo> GetImageEncoder(string imageType)
     {
-        string a = imageType.ToUpperInvariant();
-        return ArrayModule.Fold<ImageCodecInfo, FSharpOption<ImageCodecInfo>>(new EncoderMatcher(a), null, ImageCodecInfo.GetImageEncoders());
+        return ArrayModule.Fold<ImageCodecInfo, FSharpOption<ImageCodecInfo>>(new EncoderMatcher(imageType.ToUpperInvariant()), null, ImageCodecInfo.GetImageEncoders());
     }
 
     public static FSharpOption<ImageCodecInfo> jpegEncoder
@@ -85,19 +84,19 @@ public static partial class PDFConvertLib
         }
     }
 
-    public static PixelFormat getPixelFormat(int v)
+    public static PixelFormat getPixelFormat(int bitsPerPixel)
     {
-        if (v == 1)
+        if (bitsPerPixel == 1)
         {
             return PixelFormat.Format1bppIndexed;
         }
-        if (v != 8)
+        if (bitsPerPixel != 8)
         {
-            if (v != 16)
+            if (bitsPerPixel != 16)
             {
-                if (v != 24)
+                if (bitsPerPixel != 24)
                 {
-                    if (v != 48)
+                    if (bitsPerPixel != 48)
                     {
                         return PixelFormat.Format24bppRgb;
                     }
@@ -134,9 +133,9 @@ public static partial class PDFConvertLib
         System.Drawing.Rectangle destRect = new System.Drawing.Rectangle(0, 0, pageSize.Width, pageSize.Height);
         System.Drawing.Rectangle srcRect = clip(image);
         graphics.DrawImage(image, destRect, srcRect, GraphicsUnit.Pixel);
-        BitmapData behindData = PDFConvertLib.gamma.BeginAccess(bitmap);
-        PDFConvertLib.gamma.GammaChange(behindData, pageSize.Width, pageSize.Height);
-        PDFConvertLib.gamma.EndAccess(bitmap, behindData);
+        BitmapData bitmapData = PDFConvertLib.gamma.BeginAccess(bitmap);
+        PDFConvertLib.gamma.GammaChange(bitmapData, pageSize.Width, pageSize.Height);
+        PDFConvertLib.gamma.EndAccess(bitmap, bitmapData);
         graphics.Dispose();
         return bitmap;
     }
@@ -154,7 +153,7 @@ public static partial class PDFConvertLib
     }
 
     /// <summary>Runs theMethod for n, n + cntThread, ... up to max when the workflow is started.</summary>
-    public static FSharpAsync<Unit> ThreadRoundRobbin(FSharpFunc<int, Unit> theMethod, int max, int cntThread, int n)
+    public static FSharpAsync<Unit> ThreadRoundRobin(FSharpFunc<int, Unit> theMethod, int max, int cntThread, int n)
     {
         return ExtraTopLevelOperators.DefaultAsyncBuilder.Delay<Unit>(new RoundRobinAsync(theMethod, max, cntThread, n));
     }
@@ -430,7 +429,7 @@ public static partial class PDFConvertLib
             List<FSharpAsync<Unit>> workers = new List<FSharpAsync<Unit>>();
             for (int n = 1; n <= 8; n++)
             {
-                workers.Add(PDFConvertLib.ThreadRoundRobbin(effector, this.numPages, 8, n));
+                workers.Add(PDFConvertLib.ThreadRoundRobin(effector, this.numPages, 8, n));
             }
             FSharpAsync.RunSynchronously<Unit[]>(FSharpAsync.Parallel<Unit>(workers), null, null);
             PDFConvertLib.CreatePdf(this.outputPath, (float)this.pageSize.Height / (float)this.pageSize.Width, this.numPages);
@@ -449,19 +448,19 @@ public static partial class PDFConvertLib
 
         public PdfObject theObj;
 
-        public IEnumerator<PdfName> @enum;
+        public IEnumerator<PdfName> keyEnumerator;
 
         public int State;
 
         public FSharpOption<byte[]> current;
 
-        public XObjectImageSequence(PdfDictionary xobj, PdfReader doc, PdfName key, PdfObject theObj, IEnumerator<PdfName> @enum, int state, FSharpOption<byte[]> current)
+        public XObjectImageSequence(PdfDictionary xobj, PdfReader doc, PdfName key, PdfObject theObj, IEnumerator<PdfName> keyEnumerator, int state, FSharpOption<byte[]> current)
         {
             this.xobj = xobj;
             this.doc = doc;
             this.key = key;
             this.theObj = theObj;
-            this.@enum = @enum;
+            this.keyEnumerator = keyEnumerator;
             this.State = state;
             this.current = current;
         }
@@ -486,13 +485,13 @@ public static partial class PDFConvertLib
                         this.current = null;
                         return 0;
                     }
-                    this.@enum = ((IEnumerable<PdfName>)this.xobj.Keys).GetEnumerator();
+                    this.keyEnumerator = this.xobj.Keys.GetEnumerator();
                     this.State = 2;
                     break;
             }
-            while (this.@enum.MoveNext())
+            while (this.keyEnumerator.MoveNext())
             {
-                this.key = this.@enum.Current;
+                this.key = this.keyEnumerator.Current;
                 this.theObj = this.xobj.Get(this.key);
                 if (this.theObj.IsIndirect())
                 {
@@ -509,11 +508,11 @@ public static partial class PDFConvertLib
         private int Finish()
         {
             this.State = 4;
-            if (this.@enum != null)
+            if (this.keyEnumerator != null)
             {
-                this.@enum.Dispose();
+                this.keyEnumerator.Dispose();
             }
-            this.@enum = null;
+            this.keyEnumerator = null;
             this.current = null;
             return 0;
         }
@@ -523,9 +522,9 @@ public static partial class PDFConvertLib
             if (this.State == 2 || this.State == 3)
             {
                 this.State = 4;
-                if (this.@enum != null)
+                if (this.keyEnumerator != null)
                 {
-                    this.@enum.Dispose();
+                    this.keyEnumerator.Dispose();
                 }
             }
             this.State = 4;
@@ -603,7 +602,7 @@ public static partial class PDFConvertLib
             List<FSharpAsync<Unit>> workers = new List<FSharpAsync<Unit>>();
             for (int n = 1; n <= 8; n++)
             {
-                workers.Add(PDFConvertLib.ThreadRoundRobbin(extractor, numPages, 8, n));
+                workers.Add(PDFConvertLib.ThreadRoundRobin(extractor, numPages, 8, n));
             }
             FSharpAsync.RunSynchronously<Unit[]>(FSharpAsync.Parallel<Unit>(workers), null, null);
             this.endcb();
