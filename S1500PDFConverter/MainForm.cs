@@ -77,13 +77,13 @@ namespace S1500PDFConverter
             }
 
             String fileName = System.IO.Path.GetFileName(filePath.Text);
-            String sourcePath = System.IO.Path.Combine(System.IO.Path.GetTempPath(), fileName);
+            String outputPath = System.IO.Path.Combine(System.IO.Path.GetTempPath(), fileName);
 
             currentPage = 0;
 
             // 切り取り矩形は倍率保存して送り(PDF作成側では画像サイズに合わせて調整して切り取り)
             PDFConvertLib.effectImages(
-                sourcePath,
+                outputPath,
                 size,
                 delegate( String msg )
                 {
@@ -207,7 +207,6 @@ namespace S1500PDFConverter
             {
                 Graphics g = e.Graphics;
                 Pen myPen = new Pen(Color.Orange);
-                SolidBrush myBrush = new SolidBrush(Color.Orange); 
                 g.DrawRectangle(myPen, leftRect);
                 rightRect.X = leftRect.X + rightPane.Left - leftPane.Left;
                 rightRect.Y = leftRect.Y;
